@@ -38,7 +38,7 @@ namespace ElleNia
 
         private const string AppName = "欧卡虚拟中控盒";
         private const string AppVersion = "1.2.0";
-        private const string ServerUrl = "https://truckbox.example";
+        private static readonly string ServerUrl = Environment.GetEnvironmentVariable("SYC_SERVER") ?? "https://truckbox.example";
 
         private readonly string _baseDir;
         private readonly string _agentPath;
@@ -101,7 +101,7 @@ namespace ElleNia
                 EnsureRuntime();
                 BuildBrowser();
                 StartTimer();
-                Shown += (s, e) => { AppendLog("[桌面] 窗口信息 " + Width + "x" + Height + " client=" + ClientSize.Width + "x" + ClientSize.Height + " dpi=" + DeviceDpi + " bounds=" + Bounds + " screen=" + Screen.FromControl(this).Bounds + " browser=" + (_browser == null ? "null" : _browser.Bounds.ToString())); PushState(); BeginAccountCheck(); };
+                Shown += (s, e) => { AppendLog("[桌面] 窗口信息 " + Width + "x" + Height + " client=" + ClientSize.Width + "x" + ClientSize.Height + " dpi=" + (int)CreateGraphics().DpiX + " bounds=" + Bounds + " screen=" + Screen.FromControl(this).Bounds + " browser=" + (_browser == null ? "null" : _browser.Bounds.ToString())); PushState(); BeginAccountCheck(); };
             }
             catch (Exception ex)
             {
@@ -697,7 +697,7 @@ namespace ElleNia
             {
                 if (string.IsNullOrEmpty(path)) path = "/";
                 if (!path.StartsWith("/")) path = "/" + path;
-                Process.Start(ServerUrl + path);
+                Process.Start("explorer.exe", "\"" + ServerUrl + path + "\"");
                 return Ok("");
             }
             catch (Exception e) { return Err(e.Message); }
@@ -1003,7 +1003,7 @@ namespace ElleNia
 
         public string OpenDownloadJson()
         {
-            try { Process.Start("https://truckbox.example/download"); return Ok(""); }
+            try { Process.Start("explorer.exe", "\"" + ServerUrl + "/download\""); return Ok(""); }
             catch (Exception e) { return Err(e.Message); }
         }
 
