@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace ElleNia.Tests
+{
+    [Collection("app")]
+    public class AgentTests
+    {
+        private readonly AppFixture _app;
+        public AgentTests(AppFixture app) { _app = app; _app.Reset(); }
+
+        [Fact]
+        public void AgentSyncsReportsStatusPressesCommandsAndStops()
+        {
+            using (MainForm form = new MainForm())
+            {
+                Bridge bridge = new Bridge(form);
+                Assert.Equal("请先登录网站账号", _app.Parse(bridge.startAgent())["error"]);
+                Assert.True((bool)_app.Parse(bridge.login("driver@example.com", "truck123"))["ok"]);
+                Assert.True((bool)_app.Parse(bridge.getState())["running"]);
+                Assert.True(AppFixture.WaitFor(delegate { return (bool)_app.Parse(bridge.getState())["connected"]; }, 30000), bridge.getLog());
+                Dictionary<string, object> state = _app.Parse(bridge.getState());
+                Assert.Equal("1.2.0", state["agentVersion"]);
+                Assert.Contains("未检测到遥测数据", (string)state["telemetryError"]);
+
+                Dictionary<string, object> reply;
+                Assert.Equal(200, _app.Api("POST", "/api/cab/command", "{\"command\":\"lwinopen\"}", (string)_app.Config()["accountToken"], out reply));
+                Assert.True(AppFixture.WaitFor(delegate { return bridge.getLog().Contains("[指令] lwinopen"); }, 10000), bridge.getLog());
+
+                Assert.True((bool)_app.Parse(bridge.stopAgent())["ok"]);
+                Assert.True(AppFixture.WaitFor(delegate { return !(bool)_app.Parse(bridge.getState())["running"]; }, 10000));
+            }
+        }
+    }
+}
