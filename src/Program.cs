@@ -87,5 +87,7 @@ namespace ElleNia
         public string openSite(string path) { return _form.OpenSiteJson(path); }
         public string restartAdmin() { return _form.RestartAdminJson(); }
         public string getLog() { return _form.GetLogText(); }
+        public string saveToken(string token) { return _form.SaveTokenJson(token); }
+        public string importConfig() { return _form.ImportConfigJson(); }
     }
 }
