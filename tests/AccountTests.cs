@@ -9,12 +9,6 @@ namespace ElleNia.Tests
         private readonly AppFixture _app;
         public AccountTests(AppFixture app) { _app = app; _app.Reset(); }
 
-        private static void StopAgent(Bridge bridge, AppFixture app)
-        {
-            bridge.stopAgent();
-            Assert.True(AppFixture.WaitFor(delegate { return !(bool)app.Parse(bridge.getState())["running"]; }, 10000));
-        }
-
         [Fact]
         public void LoginChecksEmailShowsServerErrorThenSavesAccountAndDeviceToken()
         {
@@ -35,7 +29,11 @@ namespace ElleNia.Tests
                     Assert.True((bool)state["loggedIn"]);
                     Assert.Equal("测试司机", state["accountName"]);
                 }
-                finally { StopAgent(bridge, _app); }
+                finally
+                {
+                    bridge.stopAgent();
+                    Assert.True(AppFixture.WaitFor(delegate { return !(bool)_app.Parse(bridge.getState())["running"]; }, 10000));
+                }
             }
         }
 
