@@ -709,6 +709,9 @@ namespace ElleNia
         /// </summary>
         public string StartAgentJson()
         {
+            // The lock is held from the running check to publishing _agent, so that the start-up
+            // check on a pool thread and a click in the page never launch two agents.
+            lock (_agentLock)
             try
             {
                 if (IsRunning()) return Ok("代理已经在运行");

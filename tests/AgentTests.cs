@@ -29,6 +29,18 @@ namespace ElleNia.Tests
 
                 Assert.True((bool)_app.Parse(bridge.stopAgent())["ok"]);
                 Assert.True(AppFixture.WaitFor(delegate { return !(bool)_app.Parse(bridge.getState())["running"]; }, 10000));
+
+                // Two starts at once, as the start-up check on a pool thread and a click in the page, launch one agent.
+                string[] replies = new string[2];
+                System.Threading.Barrier barrier = new System.Threading.Barrier(2);
+                System.Threading.Thread other = new System.Threading.Thread(delegate () { barrier.SignalAndWait(); replies[1] = bridge.startAgent(); });
+                other.Start();
+                barrier.SignalAndWait();
+                replies[0] = bridge.startAgent();
+                other.Join();
+                Assert.Contains("代理已经在运行", replies[0] + replies[1]);
+                bridge.stopAgent();
+                Assert.True(AppFixture.WaitFor(delegate { return !(bool)_app.Parse(bridge.getState())["running"]; }, 10000));
             }
         }
     }
