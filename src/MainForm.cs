@@ -751,8 +751,8 @@ namespace ElleNia
                 proc.EnableRaisingEvents = true;
                 // Output is only read asynchronously after BeginOutputReadLine. Both streams are
                 // redirected and drained so the child cannot block on a full pipe.
-                proc.OutputDataReceived += delegate (object s, System.Diagnostics.DataReceivedEventArgs e) { if (e.Data != null) AppendLog(e.Data); };
-                proc.ErrorDataReceived += delegate (object s, System.Diagnostics.DataReceivedEventArgs e) { if (e.Data != null) AppendLog("[错误] " + e.Data); };
+                proc.OutputDataReceived += delegate (object s, DataReceivedEventArgs e) { if (e.Data != null) AppendLog(e.Data); };
+                proc.ErrorDataReceived += delegate (object s, DataReceivedEventArgs e) { if (e.Data != null) AppendLog("[错误] " + e.Data); };
                 proc.Exited += delegate (object s, EventArgs e)
                 {
                     int code = -1; try { code = ((Process)s).ExitCode; } catch { }
