@@ -49,6 +49,7 @@ namespace ElleNia
         private readonly StringBuilder _log;
         private readonly object _logLock;
         private readonly object _agentLock;
+        private readonly object _startLock;
 
         private WebBrowser _browser;
         private Process _agent;
@@ -70,6 +71,7 @@ namespace ElleNia
             _log = new StringBuilder();
             _logLock = new object();
             _agentLock = new object();
+            _startLock = new object();
             _needLogin = true;
             _accountName = "";
             _accountEmail = "";
@@ -709,9 +711,10 @@ namespace ElleNia
         /// </summary>
         public string StartAgentJson()
         {
-            // The lock is held from the running check to publishing _agent, so that the start-up
-            // check on a pool thread and a click in the page never launch two agents.
-            lock (_agentLock)
+            // Starts are serialized from the running check to publishing _agent, so that the
+            // start-up check on a pool thread and a click in the page never launch two agents.
+            // A lock of its own keeps the timer's IsRunning from waiting on a start in progress.
+            lock (_startLock)
             try
             {
                 if (IsRunning()) return Ok("代理已经在运行");
