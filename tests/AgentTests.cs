@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace ElleNia.Tests
@@ -32,8 +33,8 @@ namespace ElleNia.Tests
 
                 // Two starts at once, as the start-up check on a pool thread and a click in the page, launch one agent.
                 string[] replies = new string[2];
-                System.Threading.Barrier barrier = new System.Threading.Barrier(2);
-                System.Threading.Thread other = new System.Threading.Thread(delegate () { barrier.SignalAndWait(); replies[1] = bridge.startAgent(); });
+                Barrier barrier = new Barrier(2);
+                Thread other = new Thread(delegate () { barrier.SignalAndWait(); replies[1] = bridge.startAgent(); });
                 other.Start();
                 barrier.SignalAndWait();
                 replies[0] = bridge.startAgent();
